@@ -68,8 +68,9 @@ namespace TalnoRex {
                 // message.
                 string message=response.StatusCode switch{HttpStatusCode.NotFound=>"The LantaVia client API is not available on this server yet.",HttpStatusCode.Unauthorized=>"Sign-in failed or your session expired. Please sign in again.",HttpStatusCode.Forbidden=>"Your account no longer has access to this network.",HttpStatusCode.TooManyRequests=>"Too many attempts. Wait a minute before trying again.",_=>"The server could not complete the request. Retry shortly."};
                 // A server-supplied error.message takes the place of the status-based text. A body
-                // that is not JSON, or has no such property, keeps the status message instead.
-                try{var body=await response.Content.ReadAsStreamAsync(ct);using var doc=await JsonDocument.ParseAsync(body,cancellationToken:ct);message=doc.RootElement.GetProperty("error").GetProperty("message").GetString()??message;}catch(JsonException){}catch(KeyNotFoundException){}
+                // that is not JSON, or has no such property or another shape, keeps the status
+                // message instead.
+                try{var body=await response.Content.ReadAsStreamAsync(ct);using var doc=await JsonDocument.ParseAsync(body,cancellationToken:ct);message=doc.RootElement.GetProperty("error").GetProperty("message").GetString()??message;}catch(JsonException){}catch(KeyNotFoundException){}catch(InvalidOperationException){}
                 throw new ApiException(message,response.StatusCode);
             }
             return await response.Content.ReadFromJsonAsync<T>(Json,ct)??throw new InvalidDataException("The server returned an empty response.");

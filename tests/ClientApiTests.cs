@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 
 namespace TalnoRex.Tests;
 
@@ -84,6 +85,19 @@ public sealed class ClientApiTests(StandInServer server) : IClassFixture<StandIn
         using var api = new ClientApi(new Uri(server.Address, "elsewhere/"));
         var refused = await Refused(() => api.LoginAsync("alice", "alice-pass", None));
         Assert.Equal((HttpStatusCode.NotFound, "The LantaVia client API is not available on this server yet."), (refused.Status, refused.Message));
+    }
+
+    [Theory]
+    [InlineData("{\"error\":\"down\"}")]
+    [InlineData("[]")]
+    public async Task ErrorBodyOfAnotherShapeKeepsTheStatusText(string body)
+    {
+        await using var other = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        other.Run(context => { context.Response.StatusCode = 503; return context.Response.WriteAsync(body); });
+        await other.StartAsync();
+        using var api = new ClientApi(new Uri(other.Urls.First() + "/"));
+        var refused = await Refused(() => api.NetworksAsync(None));
+        Assert.Equal((HttpStatusCode.ServiceUnavailable, "The server could not complete the request. Retry shortly."), (refused.Status, refused.Message));
     }
 
     [Fact]
