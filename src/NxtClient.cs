@@ -6,18 +6,19 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 
 namespace TalnoRex {
     public sealed record EngineStatus(bool Ok,string State,string? Error,string Message,string? Challenge,
-        [property: System.Text.Json.Serialization.JsonPropertyName("node_key")] string? NodeKey,
-        [property: System.Text.Json.Serialization.JsonPropertyName("network_id")] string? NetworkId,
+        [property: JsonPropertyName("node_key")] string? NodeKey,
+        [property: JsonPropertyName("network_id")] string? NetworkId,
         string[]? Addresses,bool Online,string[]? Health,
-        [property: System.Text.Json.Serialization.JsonPropertyName("engine_version")] string? EngineVersion,
-        [property: System.Text.Json.Serialization.JsonPropertyName("network_name")] string? NetworkName=null,
-        [property: System.Text.Json.Serialization.JsonPropertyName("machine_key")] string? MachineKey=null,
-        [property: System.Text.Json.Serialization.JsonPropertyName("device_name")] string? DeviceName=null);
+        [property: JsonPropertyName("engine_version")] string? EngineVersion,
+        [property: JsonPropertyName("network_name")] string? NetworkName=null,
+        [property: JsonPropertyName("machine_key")] string? MachineKey=null,
+        [property: JsonPropertyName("device_name")] string? DeviceName=null);
     public sealed class ApiException(string message,HttpStatusCode status):Exception(message){public HttpStatusCode Status{get;}=status;}
     public sealed class ClientApi:IDisposable {
         static readonly JsonSerializerOptions Json=new(JsonSerializerDefaults.Web);
