@@ -35,9 +35,9 @@ namespace TalnoRex {
             ClearSession();
             using var request=new HttpRequestMessage(HttpMethod.Post,"sessions"){Content=JsonContent.Create(new{username,password})};
             using var response=await client.SendAsync(request,ct);
-            var s=await ReadAsync<SessionInfo>(response,ct);
-            client.DefaultRequestHeaders.Authorization=new AuthenticationHeaderValue("Bearer",s.AccessToken);
-            return s;
+            var session=await ReadAsync<SessionInfo>(response,ct);
+            client.DefaultRequestHeaders.Authorization=new AuthenticationHeaderValue("Bearer",session.AccessToken);
+            return session;
         }
         public async Task<NetworkInfo[]> NetworksAsync(CancellationToken ct) {
             using var response=await client.GetAsync("networks",ct);
